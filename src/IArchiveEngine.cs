@@ -2,13 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using System.Threading;
-using System.Windows;
-using System.Windows.Interop;
-using System.Windows.Threading;
-using System.IO.Compression;
-using System.Windows.Controls;
-using System.Windows.Media.Animation;
-using System.Windows.Media.Effects;
 
 namespace OmniZip
 {

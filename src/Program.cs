@@ -3,7 +3,6 @@ using System.IO;
 using System.Reflection;
 using System.Windows;
 using System.Windows.Markup;
-using System.Windows.Controls;
 
 namespace OmniZip
 {
