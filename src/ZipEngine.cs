@@ -28,7 +28,6 @@ namespace OmniZip
     {
         public Plan Inspect(string path, string parent, Encoding encoding, bool tidy)
         {
-            var file = new FileInfo(path);
             var items = new List<Item>();
             using (var input = File.OpenRead(path))
             using (var zip = new ZipArchive(input, ZipArchiveMode.Read, false, encoding))
