@@ -44,8 +44,7 @@ namespace OmniZip
     // Stdin is closed at once so any prompt from the engine reads end of input rather than
     // blocking.
     p.Start();p.StandardInput.Close();
-    Action stop=()=>Kill(p);
-    using(token.Register(stop))
+    using(token.Register(()=>Kill(p)))
      {
       // Stderr is drained in the background while stdout is read, so neither pipe can fill and
       // stall the engine.
@@ -54,7 +53,7 @@ namespace OmniZip
        if(ProcessStarted!=null)ProcessStarted(p.Id);
        using(var temporary=destination==null?new MemoryStream():null)
         {
-         var output=destination??(Stream)temporary;var buffer=new byte[131072];long used=0;
+         var output=destination??temporary;var buffer=new byte[131072];long used=0;
          var timer=Stopwatch.StartNew();int chunk;
          while((chunk=p.StandardOutput.BaseStream.Read(buffer,0,buffer.Length))>0)
           {
@@ -114,7 +113,7 @@ namespace OmniZip
      token.ThrowIfCancellationRequested();
      if(!b.TryGetValue("Path",out string path0)||!b.TryGetValue("Size",out string sizeText))
       throw new IOException("압축 목록을 읽지 못했습니다.");
-     long size;if(!long.TryParse(sizeText,out size)||size<0)throw new IOException("잘못된 압축 파일 크기입니다.");
+     if(!long.TryParse(sizeText,out long size)||size<0)throw new IOException("잘못된 압축 파일 크기입니다.");
      path0=path0.Replace('\\','/');
      // An entry is a folder when either the Folder flag is "+" or its attributes begin with D.
      bool directory=b.ContainsKey("Folder")&&b["Folder"]=="+"||b.TryGetValue("Attributes",out string at)&&at.StartsWith("D",StringComparison.Ordinal);
@@ -133,8 +132,8 @@ namespace OmniZip
      long packed=0;
      // An unparsable packed size leaves 0; it is informational only.
      if(b.TryGetValue("Packed Size",out string packedText))long.TryParse(packedText,out packed);
-     uint? crc=null;uint crcValue;
-     if(b.TryGetValue("CRC",out string crcText)&&uint.TryParse(crcText,NumberStyles.HexNumber,CultureInfo.InvariantCulture,out crcValue))crc=crcValue;
+     uint? crc=null;
+     if(b.TryGetValue("CRC",out string crcText)&&uint.TryParse(crcText,NumberStyles.HexNumber,CultureInfo.InvariantCulture,out uint crcValue))crc=crcValue;
      // An empty entry is given CRC 0 even when the listing shows none, so it does not block the
      // bulk path.
      if(size==0)crc=0;
