@@ -111,10 +111,10 @@ namespace OmniZip
    foreach(var b in blocks)
     {
      token.ThrowIfCancellationRequested();
-     if(!b.TryGetValue("Path",out string path0)||!b.TryGetValue("Size",out string sizeText))
+     if(!b.TryGetValue("Path",out string name)||!b.TryGetValue("Size",out string sizeText))
       throw new IOException("압축 목록을 읽지 못했습니다.");
      if(!long.TryParse(sizeText,out long size)||size<0)throw new IOException("잘못된 압축 파일 크기입니다.");
-     path0=path0.Replace('\\','/');
+     name=name.Replace('\\','/');
      // An entry is a folder when either the Folder flag is "+" or its attributes begin with D.
      bool directory=b.ContainsKey("Folder")&&b["Folder"]=="+"||b.TryGetValue("Attributes",out string at)&&at.StartsWith("D",StringComparison.Ordinal);
      // Any non-empty link field or alternate stream rejects the whole archive, not just that
@@ -127,8 +127,8 @@ namespace OmniZip
       }
      // Folder names get a trailing slash before validation, so a folder and a file with the same
      // name stay distinct.
-     if(directory&&!path0.EndsWith("/"))path0+="/";
-     ZipEngine.ValidateName(path0);
+     if(directory&&!name.EndsWith("/"))name+="/";
+     ZipEngine.ValidateName(name);
      long packed=0;
      // An unparsable packed size leaves 0; it is informational only.
      if(b.TryGetValue("Packed Size",out string packedText))long.TryParse(packedText,out packed);
@@ -137,7 +137,7 @@ namespace OmniZip
      // An empty entry is given CRC 0 even when the listing shows none, so it does not block the
      // bulk path.
      if(size==0)crc=0;
-     items.Add(new Item{Index=items.Count,Name=path0,Size=size,Packed=packed,Directory=directory,Crc=crc});
+     items.Add(new Item{Index=items.Count,Name=name,Size=size,Packed=packed,Directory=directory,Crc=crc});
     }
    return ZipEngine.MakePlan(path,parent,encoding,tidy,items);
   }
